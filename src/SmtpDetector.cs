@@ -22,6 +22,7 @@ namespace GALLANIX.Util.MailService
         static public List<SmtpServer> Detect(string smtpAddr)
         {
             var supportedSmtpServers = new List<SmtpServer>();
+            ErrorMessage = string.Empty;
             try
             {
                 //(1) Extract domain name from the address (e.g. user@example.com => example.com)
@@ -76,8 +77,7 @@ namespace GALLANIX.Util.MailService
         }
 
         /// <summary>
-        /// Shared by all callers and only set on failure; it is never cleared, so a later
-        /// successful call can still show an old message.
+        /// Shared by all callers; cleared when Detect starts and set on failure.
         /// </summary>
         static public string ErrorMessage { get; set; }
         
@@ -118,7 +118,7 @@ namespace GALLANIX.Util.MailService
             }
             catch (Exception ex)
             {
-                Console.Write("Get exception from DetectMxHosts: " + ex.Message);
+                Console.WriteLine("Get exception from DetectMxHosts: " + ex.Message);
             }
             
             //add 'mail.host' and 'smtp.host' in case the DNS service not working
