@@ -108,11 +108,13 @@ namespace GALLANIX.Util.MailService
             {
                 var lookup = new LookupClient();
                 var result = lookup.Query(smtpHost, DnsClient.QueryType.MX, QueryClass.IN);
-                foreach (var answer in result.Answers)
+                // An alias query answers with the CNAME record before the MX records; only the MX
+                // records name hosts.
+                foreach (var answer in result.Answers.MxRecords())
                 {
                     // The DNS answer names end with a root dot, so it is trimmed to make names
                     // comparable with the guessed hosts added below.
-                    var host = (answer as MxRecord).Exchange.Value.Trim('.');
+                    var host = answer.Exchange.Value.Trim('.');
                     mxHosts.Add(host);
                 }
             }

@@ -36,12 +36,16 @@ namespace GALLANIX.Util.MailService.Tests
 
             SmtpDetector.Detect("no-at-sign");
             var servers = SmtpDetector.Detect("user@Example.Test");
+            // tests/run makes alias.example.test a CNAME of example.test: the answer holds the
+            // CNAME record before the MX records.
+            var aliasServers = SmtpDetector.Detect("user@alias.example.test");
             stop.Cancel();
 
             Assert.Equal(string.Empty, SmtpDetector.ErrorMessage);
             var expected = new[] { "mx1.example.test", "mail.example.test", "smtp.Example.Test" }
                 .SelectMany(host => new[] { host + ":25", host + ":587" });
             Assert.Equal(expected.OrderBy(s => s), servers.Select(s => s.ToString()).OrderBy(s => s));
+            Assert.Contains(aliasServers, s => s.HostName == "mx1.example.test");
             foreach (var server in servers)
             {
                 Assert.Equal(server.Port == 587, server.StartTls);
