@@ -1,8 +1,4 @@
 using DnsClient;
-using DnsClient.Protocol;
-using MailKit;
-using MailKit.Net.Imap;
-using MailKit.Net.Pop3;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using System;
@@ -10,7 +6,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace GALLANIX.Util.MailService
 {
