@@ -11,9 +11,9 @@ namespace GALLANIX.Util.MailService
 {
     static public class SmtpDetector
     {
-        const int SMTP_PORT1 = 587;
-        const int SMTP_PORT2 = 25;
-        const int SMTP_PORT3 = 465;
+        const int SMTP_SUBMISSION_PORT = 587;
+        const int SMTP_PORT = 25;
+        const int SMTPS_PORT = 465;
         static public List<SmtpServer> Detect(string smtpAddr)
         {
             var supportedSmtpServers = new List<SmtpServer>();
@@ -37,11 +37,11 @@ namespace GALLANIX.Util.MailService
                 var finalSmtpServers = new List<SmtpServer>();
                 foreach (var mxHost in mxHosts)
                 {
-                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTP_PORT1, false));
-                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTP_PORT2, false));
+                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTP_SUBMISSION_PORT, false));
+                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTP_PORT, false));
                     // Port 465 expects TLS from the first byte, while 587 and 25 start in plain
                     // text and may offer STARTTLS.
-                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTP_PORT3, true));
+                    finalSmtpServers.Add(new SmtpServer(mxHost, SMTPS_PORT, true));
                 }
 
                 //(4) probe
