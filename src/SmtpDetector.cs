@@ -95,14 +95,14 @@ namespace GALLANIX.Util.MailService
             return domainName;
         }
 
-        static List<string> DetectMxHosts(string smtpHost)
+        static List<string> DetectMxHosts(string smtpDomainName)
         {
             var mxHosts = new List<string>();
             // A failed query is only logged, so detection falls back to the guessed hosts alone.
             try
             {
                 var lookup = new LookupClient();
-                var result = lookup.Query(smtpHost, DnsClient.QueryType.MX, QueryClass.IN);
+                var result = lookup.Query(smtpDomainName, DnsClient.QueryType.MX, QueryClass.IN);
                 // An alias query answers with the CNAME record before the MX records; only the MX
                 // records name hosts.
                 foreach (var answer in result.Answers.MxRecords())
@@ -119,17 +119,17 @@ namespace GALLANIX.Util.MailService
             }
             
             //add 'mail.host' and 'smtp.host' in case the DNS service not working
-            var mailHost = "mail." + smtpHost;
-            var smtpHost2 = "smtp." + smtpHost;
+            var mailHost = "mail." + smtpDomainName;
+            var smtpHost = "smtp." + smtpDomainName;
             // Compared ignoring case because DNS names are case-insensitive; this keeps a guessed
             // host that is also an MX answer from being probed twice.
             if (!mxHosts.Contains(mailHost, StringComparer.OrdinalIgnoreCase))
             {
                 mxHosts.Add(mailHost);
             }
-            if (!mxHosts.Contains(smtpHost2, StringComparer.OrdinalIgnoreCase))
+            if (!mxHosts.Contains(smtpHost, StringComparer.OrdinalIgnoreCase))
             {
-                mxHosts.Add(smtpHost2);
+                mxHosts.Add(smtpHost);
             }
             return mxHosts;
         }
