@@ -109,8 +109,7 @@ namespace GALLANIX.Util.MailService
                 {
                     // The DNS answer names end with a root dot, so it is trimmed to make names
                     // comparable with the guessed hosts added below.
-                    var host = answer.Exchange.Value.Trim('.');
-                    mxHosts.Add(host);
+                    mxHosts.Add(answer.Exchange.Value.Trim('.'));
                 }
             }
             catch (Exception ex)
@@ -156,8 +155,7 @@ namespace GALLANIX.Util.MailService
                 //authentication mechanisms supported by the SMTP server
                 if (client.Capabilities.HasFlag(SmtpCapabilities.Authentication))
                 {
-                    var authMethods = string.Join(", ", client.AuthenticationMechanisms);
-                    server.Authentication = authMethods;
+                    server.Authentication = string.Join(", ", client.AuthenticationMechanisms);
                 }
                 //Start TLS
                 if (client.Capabilities.HasFlag(SmtpCapabilities.StartTLS)) 
